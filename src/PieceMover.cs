@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace NoHammerBuildMenu
@@ -565,6 +566,32 @@ namespace NoHammerBuildMenu
             _source = null;
             _prefabName = null;
             _previousPiece = null;
+        }
+
+        [HarmonyPatch(typeof(Player), "UpdatePlacement")]
+        private static class Player_UpdatePlacement_Patch
+        {
+            [HarmonyPrefix]
+            private static void Prefix(Player __instance, ref bool takeInput)
+            {
+                // While a move is active the game's own remove, build and build menu input is
+                // skipped for this frame.
+                if (__instance == Player.m_localPlayer && BeforeUpdatePlacement(__instance, takeInput))
+                {
+                    BlockVanillaPlacing(__instance);
+                    takeInput = false;
+                }
+            }
+        }
+
+        [HarmonyPatch(typeof(Player), nameof(Player.UpdatePlacementGhost))]
+        private static class Player_UpdatePlacementGhost_Patch
+        {
+            [HarmonyPrefix]
+            private static void Prefix() => HideFromPlacementChecks();
+
+            [HarmonyFinalizer]
+            private static void Finalizer() => RestoreAfterPlacementChecks();
         }
     }
 }

@@ -4,94 +4,6 @@ using UnityEngine;
 
 namespace NoHammerBuildMenu.Patches;
 
-/// <summary>
-/// The prefix hides the phantom hammer from the vanilla visual setup, and the postfix restores it.
-/// Harmony passes __state from the prefix to the postfix.
-/// </summary>
-[HarmonyPatch(typeof(Humanoid), nameof(Humanoid.SetupVisEquipment))]
-internal static class Humanoid_SetupVisEquipment_Patch
-{
-    [HarmonyPrefix]
-    private static void Prefix(Humanoid __instance, out ItemDrop.ItemData __state)
-    {
-        __state = null;
-        ItemDrop.ItemData phantomHammer = NoHammerBuildMenuPlugin._phantomHammer;
-        // Compares by reference, so only the phantom instance itself is affected.
-        if (phantomHammer != null && __instance.GetRightItem() == phantomHammer)
-        {
-            __state = phantomHammer;
-            // Vanilla then sees an empty right hand.
-            __instance.m_rightItem = null;
-        }
-    }
-
-    [HarmonyPostfix]
-    private static void Postfix(Humanoid __instance, ItemDrop.ItemData __state)
-    {
-        if (__state == null)
-        {
-            return;
-        }
-        // Restores the field, so the hammer still counts as equipped after the visual setup.
-        __instance.m_rightItem = __state;
-        if (__instance is Player player)
-        {
-            // The visual item is keyed by the stable hash of the prefab name, with the hammer's
-            // quality.
-            player.m_visEquipment?.SetRightItem(__state.m_dropPrefab.name.GetStableHashCode(), __state.m_quality);
-        }
-    }
-}
-
-// The phantom hammer is not really in the inventory: report it as contained, and add
-// its piece table to the inventory's piece tables.
-[HarmonyPatch(typeof(Inventory), nameof(Inventory.ContainsItem))]
-internal static class Inventory_ContainsItem_Patch
-{
-    [HarmonyPrefix]
-    private static bool Prefix(ItemDrop.ItemData item, ref bool __result)
-    {
-        ItemDrop.ItemData phantomHammer = NoHammerBuildMenuPlugin._phantomHammer;
-        if (phantomHammer != null && item == phantomHammer)
-        {
-            __result = true;
-            // Returning false skips the original. Every other item runs the vanilla check.
-            return false;
-        }
-        return true;
-    }
-}
-
-[HarmonyPatch(typeof(Inventory), nameof(Inventory.GetAllPieceTables))]
-internal static class Inventory_GetAllPieceTables_Patch
-{
-    [HarmonyPostfix]
-    private static void Postfix(List<PieceTable> tables)
-    {
-        PieceTable pieceTable = NoHammerBuildMenuPlugin._phantomHammer?.m_shared?.m_buildPieces;
-        // The Contains check avoids adding the table twice when it is already listed.
-        if (pieceTable != null && !tables.Contains(pieceTable))
-        {
-            tables.Add(pieceTable);
-        }
-    }
-}
-
-// While Alt + scroll zooms, the piece must not be rotated as well.
-[HarmonyPatch(typeof(Player), nameof(Player.CanRotatePiece))]
-internal static class Player_CanRotatePiece_Patch
-{
-    [HarmonyPostfix]
-    private static void Postfix(Player __instance, ref bool __result)
-    {
-        // Only turns a true result into false and never enables rotation.
-        if (__result && NoHammerBuildMenuPlugin.AltZoomActive(__instance))
-        {
-            __result = false;
-        }
-    }
-}
-
 // While the grid is active the aim point is snapped to the grid in the plane of the
 // hit surface, and the result is stored for the plugin.
 [HarmonyPatch(typeof(Player), nameof(Player.PieceRayTest))]
@@ -140,7 +52,7 @@ internal static class Player_PieceRayTest_Patch
             {
                 point.x = SnapTo(point.x, size);
                 point.z = SnapTo(point.z, size);
-                plane = normal.y > 0f ? GridPlane.FloorTop : GridPlane.FloorUnderside;
+                plane = normal.y > 0f ? GridPlane.Top : GridPlane.Bottom;
                 // The sign records which side of the plane was hit: +1 top, -1 underside.
                 sign = Mathf.Sign(normal.y);
             }
