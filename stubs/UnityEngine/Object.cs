@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => o != null;
-
         /// <summary>Copies the object with its components and children, and wakes the copy.</summary>
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays = false)
         {

@@ -130,13 +130,10 @@ public class Localization
 /// <summary>Zooms with the wheel whenever the local player cannot turn a piece with it.</summary>
 public class GameCamera : MonoBehaviour
 {
-    public static GameCamera instance;
     public float m_distance = 4f;
     public float m_minDistance = 1f;
     public float m_maxDistance = 10f;
     public float m_zoomSens = 4f;
-
-    private void Awake() => instance = this;
 
     private void Update()
     {

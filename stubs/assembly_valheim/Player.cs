@@ -64,9 +64,9 @@ public class VisEquipment : MonoBehaviour
 
 public class ZSyncAnimation
 {
-    public string m_lastTrigger;
-
-    public void SetTrigger(string name) => m_lastTrigger = name;
+    public void SetTrigger(string name)
+    {
+    }
 }
 
 public class Player : Humanoid
