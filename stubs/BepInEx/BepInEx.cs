@@ -76,17 +76,7 @@ namespace BepInEx.Configuration
             if (entry != null) return entry;
             entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             _entries.Add(entry);
-            if (_saved.TryGetValue((section, key), out string text))
-            {
-                try
-                {
-                    entry.SetSerializedValue(text);
-                }
-                catch (Exception e) when (e is FormatException || e is NotSupportedException || e is ArgumentException)
-                {
-                    Debug.LogWarning($"Config value {section}.{key} = {text} is not valid, the default is used");
-                }
-            }
+            if (_saved.TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
             Save();
             return entry;
         }

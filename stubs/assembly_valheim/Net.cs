@@ -25,10 +25,7 @@ public class ZDO
 {
     public enum ObjectType
     {
-        Default,
-        Prioritized,
-        Solid,
-        Terrain
+        Default
     }
 
     public ZDOID m_uid;
@@ -155,7 +152,6 @@ public class ZNetView : MonoBehaviour
         else
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-            m_zdo.SetRotation(transform.rotation);
         }
         ZNetScene.instance.m_instances.Add(this);
     }
