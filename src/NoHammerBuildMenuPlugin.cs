@@ -38,6 +38,7 @@ namespace NoHammerBuildMenu
         internal static GridPlane _aimPlane;
         internal static float _aimSign;
 
+        /// <summary>The last hammer piece selected outside repair mode.</summary>
         private static Piece _pieceBeforeRepair;
         private static LineRenderer _gridLines;
 
@@ -57,9 +58,14 @@ namespace NoHammerBuildMenu
             if (player == null)
             {
                 PieceMover.Reset();
+                if (_gridLines != null) _gridLines.enabled = false;
                 return;
             }
             PieceMover.UpdateHighlight();
+            if (!player.InRepairMode() && player.GetSelectedPiece() != null && IsHammerEquipped(player))
+            {
+                _pieceBeforeRepair = player.GetSelectedPiece();
+            }
             if (_phantomHammer == null && ObjectDB.instance != null)
             {
                 GameObject hammer = ObjectDB.instance.GetItemPrefab(HammerPrefab);
@@ -112,7 +118,6 @@ namespace NoHammerBuildMenu
                 Piece piece = prefab.GetComponent<Piece>();
                 if (piece != null && piece.m_repairPiece)
                 {
-                    _pieceBeforeRepair = player.GetSelectedPiece();
                     player.SetSelectedPiece(piece);
                     return;
                 }

@@ -96,7 +96,8 @@ namespace NoHammerBuildMenu
 
             // Cancel here before vanilla UpdatePlacement reads input and potentially
             // builds a piece that was never moved away.
-            string abortReason = Moving ? AbortReason(player) : null;
+            // A destroyed source already reads as null to Moving, so the reference itself is tested.
+            string abortReason = (object)_source != null ? AbortReason(player) : null;
             if (abortReason != null)
             {
                 Stop(player);
@@ -571,11 +572,12 @@ namespace NoHammerBuildMenu
         [HarmonyPatch(typeof(Player), "UpdatePlacement")]
         private static class Player_UpdatePlacement_Patch
         {
-            [HarmonyPrefix]
+            // Runs before the alt zoom snapshot, so the rotation a move sets or gives back is kept.
+            [HarmonyPrefix, HarmonyPriority(Priority.High)]
             private static void Prefix(Player __instance, ref bool takeInput)
             {
-                // While a move is active the game's own remove, build and build menu input is
-                // skipped for this frame.
+                // While a move is active the game's own placement input (remove, build, turning and
+                // the build menu) is skipped for this frame.
                 if (__instance == Player.m_localPlayer && BeforeUpdatePlacement(__instance, takeInput))
                 {
                     BlockVanillaPlacing(__instance);

@@ -25,6 +25,19 @@ namespace NoHammerBuildMenu.Tests
             Assert.Contains("ghost (3.7, 0, 1.2) Valid; grid off;", after[2]);
         }
 
+        [Fact]
+        public void WithThePlayerGone_TheGridIsNoLongerDrawn()
+        {
+            World world = Session.HammerWorld();
+
+            string drawn = world.Play("LeftControl Mouse1", "aim=3.7,0,1.2", "")[2];
+            Player.m_localPlayer = null;
+            string gone = world.Frame("");
+
+            Assert.Contains("grid on, Terrain", drawn);
+            Assert.Contains("grid on, hidden", gone);
+        }
+
         [Theory]
         [InlineData("aim=0,0.6,4.1 normal=0,0,1", "ghost (0, 0.5, 4.1)", "WallZ 0.5, 18 lines from (-2, -1.5, 4.12) to (2, 2.5, 4.12)")]
         [InlineData("aim=0.1,0.6,3.8 normal=-1,0,0", "ghost (0.1, 0.5, 4)", "WallX 0.5, 18 lines from (0.08, -1.5, 2) to (0.08, 2.5, 6)")]

@@ -68,6 +68,33 @@ namespace NoHammerBuildMenu.Tests
         }
 
         [Fact]
+        public void HeldWall_DestroyedMeanwhile_AbortsTheMove_AndGivesTheRotationBack()
+        {
+            World world = Session.HammerWorld();
+            Piece wall = Piece.s_allPieces.First(p => p.transform.position.z == 4f);
+            wall.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            world.Play("aim=0,0,4 LeftControl Mouse2");
+
+            ZNetScene.instance.Destroy(wall.gameObject);
+            string frame = world.Frame("");
+
+            Assert.Contains("message: Move aborted: the piece is gone", frame);
+            Assert.Contains("rotation 0;", frame);
+        }
+
+        [Fact]
+        public void PutDown_WithAltHeld_GivesTheRotationBack()
+        {
+            World world = Session.HammerWorld();
+            Piece.s_allPieces.First(p => p.transform.position.z == 4f).transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+
+            string[] frames = world.Play("aim=0,0,4 LeftControl Mouse2", "", "aim=2,0,6 LeftAlt", "LeftAlt Mouse0");
+
+            Assert.Contains("wood_wall at (2, 0, 6) turned 90", frames[3]);
+            Assert.Contains("rotation 0;", frames[3]);
+        }
+
+        [Fact]
         public void HeldWall_CannotBeRemoved_AndMayGoDownBesideItself()
         {
             World world = Session.HammerWorld();

@@ -18,6 +18,16 @@ namespace NoHammerBuildMenu.Tests
         }
 
         [Fact]
+        public void ShiftRightClick_LeavesRepair_ForThePieceLastPickedFromTheMenu()
+        {
+            World world = Session.HammerWorld();
+
+            string[] frames = world.Play("LeftShift Mouse1", "select=piece_chest_wood", "select=Repair", "LeftShift Mouse1");
+
+            Assert.Contains("piece piece_chest_wood; rotation 0; repair off;", frames[3]);
+        }
+
+        [Fact]
         public void AltWheel_ZoomsTheCamera_AndTheWheelAloneTurnsThePiece()
         {
             World world = Session.HammerWorld();
