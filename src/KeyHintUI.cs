@@ -73,7 +73,7 @@ namespace NoHammerBuildMenu
 
         public static void Update(KeyHints keyHints, Player player)
         {
-            // Fixed build mode text to avoid incorrect Enter or backsword hints
+            // Fixed build mode text to avoid incorrect Enter or Backspace hints
             UpdateAbortHint(keyHints);
 
             // Extra hints show only for keyboard input with the hammer in place mode while the
@@ -210,13 +210,13 @@ namespace NoHammerBuildMenu
             Transform keyboard = keyHints.m_buildHints.transform.Find("Keyboard");
             Transform template = keyboard != null ? keyboard.Find("Copy") : null;
             Transform rotate = keyboard != null ? keyboard.Find("rotate") : null;
-            Transform plusTemplate = template != null ? template.Find("Text") : null;
-            Transform keyTemplate = template != null ? template.Find("Text (1)") : null;
+            Transform textTemplate = template != null ? template.Find("Text") : null;
+            Transform plusTemplate = template != null ? template.Find("Text (1)") : null;
             Transform backgroundTemplate = template != null ? template.Find("key_bkg") : null;
             Transform iconTemplate = rotate != null ? rotate.Find("mousew_icon") : null;
             var vanillaLayout = keyboard != null ? keyboard.GetComponent<HorizontalLayoutGroup>() : null;
 
-            if (plusTemplate == null || keyTemplate == null || backgroundTemplate == null
+            if (textTemplate == null || plusTemplate == null || backgroundTemplate == null
                 || iconTemplate == null || vanillaLayout == null)
             {
                 _createFailed = true;
@@ -279,10 +279,10 @@ namespace NoHammerBuildMenu
 
                 // The label uses the plain text style; keys after the first are preceded by a "+"
                 // text.
-                AddText(plusTemplate, item.transform, Localization.instance.Localize(hint.Label));
+                AddText(textTemplate, item.transform, Localization.instance.Localize(hint.Label));
                 for (int i = 0; i < hint.Keys.Length; i++)
                 {
-                    if (i > 0) AddText(keyTemplate, item.transform, "+");
+                    if (i > 0) AddText(plusTemplate, item.transform, "+");
 
                     // Keys equal to the marker get a wheel icon instead of a key box.
                     if (hint.Keys[i] == ScrollIcon)
