@@ -26,6 +26,7 @@ namespace NoHammerBuildMenu
         private const int GridHalfLines = 4;
         /// <summary>Lifts the grid off the surface it lies on, so the surface does not hide it.</summary>
         private const float GridLift = 0.02f;
+        private const float GridLineWidth = 0.02f;
 
         /// <summary>A copy of the game's hammer, equipped when the player has no hammer in hand.</summary>
         internal static ItemDrop.ItemData _phantomHammer;
@@ -136,7 +137,7 @@ namespace NoHammerBuildMenu
                 if (!show) return;
                 _gridLines = new GameObject("NoHammerBuildMenu_Grid").AddComponent<LineRenderer>();
                 _gridLines.material = new Material(Shader.Find("Sprites/Default"));
-                _gridLines.widthMultiplier = GridLift;
+                _gridLines.widthMultiplier = GridLineWidth;
             }
             _gridLines.enabled = show;
             if (!show) return;
