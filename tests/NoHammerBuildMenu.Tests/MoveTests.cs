@@ -8,13 +8,16 @@ namespace NoHammerBuildMenu.Tests
     {
         private static int Walls() => Piece.s_allPieces.Count(p => p.name == "wood_wall(Clone)");
 
-        [Fact]
-        public void CtrlRemove_PicksTheWallUp_AndAttackSetsItDownWhereTheGhostStands()
+        // Held Alt snapshots the rotation before the move gives it back, and must not undo it.
+        [Theory]
+        [InlineData("")]
+        [InlineData("LeftAlt ")]
+        public void CtrlRemove_PicksTheWallUp_AndAttackSetsItDownWhereTheGhostStands(string held)
         {
             World world = Session.HammerWorld();
             Piece.s_allPieces.First(p => p.transform.position.z == 4f).transform.rotation = Quaternion.Euler(0f, 90f, 0f);
 
-            string[] frames = world.Play("aim=0,0,4 LeftControl Mouse2", "", "aim=2,0,6", "Mouse0");
+            string[] frames = world.Play("aim=0,0,4 LeftControl Mouse2", "", held + "aim=2,0,6", held + "Mouse0");
 
             Assert.Contains("message: Moving Wood wall", frames[0]);
             Assert.Contains("rotation 4;", frames[0]);
@@ -80,18 +83,6 @@ namespace NoHammerBuildMenu.Tests
 
             Assert.Contains("message: Move aborted: the piece is gone", frame);
             Assert.Contains("rotation 0;", frame);
-        }
-
-        [Fact]
-        public void PutDown_WithAltHeld_GivesTheRotationBack()
-        {
-            World world = Session.HammerWorld();
-            Piece.s_allPieces.First(p => p.transform.position.z == 4f).transform.rotation = Quaternion.Euler(0f, 90f, 0f);
-
-            string[] frames = world.Play("aim=0,0,4 LeftControl Mouse2", "", "aim=2,0,6 LeftAlt", "LeftAlt Mouse0");
-
-            Assert.Contains("wood_wall at (2, 0, 6) turned 90", frames[3]);
-            Assert.Contains("rotation 0;", frames[3]);
         }
 
         [Fact]

@@ -24,9 +24,10 @@ namespace NoHammerBuildMenu.Tests
         public static World NewWorld()
         {
             World world = World.Create();
-            // The grid switch outlives a world, as it outlives the player in the game.
+            // The grid switch and the worn phantom hammer outlive a world, as they outlive the player in the game.
             Type plugin = World.Plugins.First().GetType();
             plugin.GetField("GridEnabled", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+            plugin.GetField("_phantomHammer", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             return world;
         }
 
